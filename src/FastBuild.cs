@@ -210,6 +210,7 @@ namespace Esp32Offline
                 if (File.Exists(e.PlatformLocal) && IsOurFile(e.PlatformLocal))
                 {
                     File.Delete(e.PlatformLocal);
+                    RestoreUserLocal(e.PlatformLocal);
                     Journal("enable(no-cache) removed stale hook");
                 }
             }
@@ -321,6 +322,7 @@ namespace Esp32Offline
             {
                 try { if (Directory.Exists(CcacheDir)) Directory.Delete(CcacheDir, true); } catch { }
                 try { if (File.Exists(CcacheConf)) File.Delete(CcacheConf); } catch { }
+                try { if (File.Exists(CcacheConf + ".esp32fb-backup")) File.Move(CcacheConf + ".esp32fb-backup", CcacheConf); } catch { }
             }
             L("已关闭编译加速，Arduino 恢复原生编译");
         }
@@ -368,6 +370,7 @@ namespace Esp32Offline
                 if (e.CoreOk && File.Exists(e.PlatformLocal) && IsOurFile(e.PlatformLocal))
                 {
                     File.Delete(e.PlatformLocal);
+                    RestoreUserLocal(e.PlatformLocal);
                     L("程序退出：已撤除编译挂钩，Arduino 恢复原生编译");
                     Journal("disarm: hook removed on exit");
                 }
@@ -392,7 +395,7 @@ namespace Esp32Offline
             if (File.Exists(e.PlatformLocal) && IsOurFile(e.PlatformLocal) && !File.Exists(CcacheExe))
             {
                 // 挂钩在但组件不在 → IDE 会编译失败。撤掉挂钩（缓存/标记保留，可恢复）
-                try { File.Delete(e.PlatformLocal); L("对象缓存组件缺失，已自动撤除挂钩（其余功能保留），Arduino 不会编译失败"); } catch { }
+                try { File.Delete(e.PlatformLocal); RestoreUserLocal(e.PlatformLocal); L("对象缓存组件缺失，已自动撤除挂钩（其余功能保留），Arduino 不会编译失败"); } catch { }
             }
         }
 
@@ -422,7 +425,7 @@ namespace Esp32Offline
                     // 再次开启：原貌还是第一次留下的那份（我们自己的文件哪怕字节一样也不算“用户原有”）
                     b.OriginalSha256 = Sha256(backup);
                 }
-                else
+                else if (!IsOurFile(e.PlatformLocal))
                 {
                     // The user's file is copied aside before the hook overwrites it. Disable
                     // copies it back only if its hash still matches OriginalSha256.
@@ -431,6 +434,18 @@ namespace Esp32Offline
                 }
             }
             return b;
+        }
+
+        /// <summary>挂钩撤掉后放回用户原有的 platform.local.txt（与 Disable 同一校验）</summary>
+        void RestoreUserLocal(string local)
+        {
+            string backup = local + ".esp32fb-backup";
+            var bk = LoadBackup();
+            if (File.Exists(backup) && (bk == null || string.IsNullOrEmpty(bk.OriginalSha256) || string.Equals(Sha256(backup), bk.OriginalSha256, StringComparison.OrdinalIgnoreCase)))
+            {
+                File.Copy(backup, local, true);
+                File.Delete(backup);
+            }
         }
 
         void SaveBackup(ConfigBackup bk)
@@ -519,6 +534,7 @@ namespace Esp32Offline
                 if (!File.Exists(e.PlatformLocal) || !IsOurFile(e.PlatformLocal)) return;
                 if (File.Exists(CcacheExe)) return;                       // 一切正常
                 File.Delete(e.PlatformLocal);
+                RestoreUserLocal(e.PlatformLocal);
                 L("检测到加速组件缺失，已自动撤除编译挂钩 —— Arduino 恢复正常编译");
                 Journal("guard: ccache missing, hook removed");
             }

@@ -368,12 +368,15 @@ namespace Esp32Offline
             {
                 _fb.ClearCache();
             }
+            catch (Exception ex)
+            {
+                AppendLog("清空失败：" + ex.Message);
+            }
             finally
             {
                 Mouse.OverrideCursor = null;
             }
-            // Stats are refreshed even if ClearCache throws, because the try has no catch and the
-            // exception still leaves the method after the cursor is reset.
+            // Stats are refreshed even if ClearCache throws: the failure is logged above.
             RefreshStats(true);
         }
 

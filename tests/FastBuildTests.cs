@@ -84,6 +84,15 @@ namespace Esp32Offline.Tests
         {
             var fb = Ready("3.3.12");
             string local = fb.Env.PlatformLocal;
+            string myConf = "max_size = 1.0G\n";
+            Directory.CreateDirectory(Path.GetDirectoryName(fb.CcacheConf));
+            File.WriteAllText(fb.CcacheConf, myConf);
+            // Turned on twice with no file of the user's: the second backup must not take the hook for theirs.
+            fb.Enable(true, true, null, true);
+            fb.Enable(true, true, null, true);
+            fb.Disable(true);
+            Assert.False(File.Exists(local));
+
             fb.Enable(true, true, null, true);
             File.AppendAllText(local, "compiler.optimization_flags=-O2\n");
             fb.Disable(true);
@@ -95,19 +104,25 @@ namespace Esp32Offline.Tests
             File.WriteAllText(local, mine);
             fb.Enable(true, true, null, true);
             Assert.NotEqual(mine, File.ReadAllText(local));
+            fb.Enable(true, false, null, true);
+            Assert.Equal(mine, File.ReadAllText(local));
+            fb.Enable(true, true, null, true);
             fb.Disable(false);
             Assert.Equal(mine, File.ReadAllText(local));
             Assert.False(File.Exists(local + ".esp32fb-backup"));
             Assert.False(Directory.Exists(fb.CcacheDir));
+            Assert.Equal(myConf, File.ReadAllText(fb.CcacheConf));
         }
 
         [Fact]
-        public void DisarmOnExit_AndSelfHealOnStart()
+        public void DisarmOnExit_SelfHealOnStart_AndGuard_PutBackTheUsersOwnFile()
         {
             var fb = Ready("3.3.12");
+            string mine = "compiler.warning_flags.all=-Wall\n";
+            File.WriteAllText(fb.Env.PlatformLocal, mine);
             fb.Enable(true, true, null, true);
             fb.Disarm();
-            Assert.False(File.Exists(fb.Env.PlatformLocal));
+            Assert.Equal(mine, File.ReadAllText(fb.Env.PlatformLocal));
             Assert.False(File.Exists(fb.MarkerPath));
             Assert.True(fb.WantsAcceleration());
             Assert.True(fb.WantsObjectCache());
@@ -116,8 +131,14 @@ namespace Esp32Offline.Tests
             fb.Enable(true, fb.WantsObjectCache(), null, false);
             File.Delete(fb.CcacheExe);
             fb.SelfHeal();
-            Assert.False(File.Exists(fb.Env.PlatformLocal));
+            Assert.Equal(mine, File.ReadAllText(fb.Env.PlatformLocal));
             Assert.True(File.Exists(fb.MarkerPath));
+
+            // The monitor's guard does the same while the window is open.
+            fb.Enable(true, true, null, false);
+            File.Delete(fb.CcacheExe);
+            fb.Guard();
+            Assert.Equal(mine, File.ReadAllText(fb.Env.PlatformLocal));
         }
 
         [Fact]
