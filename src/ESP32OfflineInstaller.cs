@@ -21,7 +21,6 @@ using Microsoft.Win32;
 
 namespace Esp32Offline
 {
-    /* ===== App.xaml.cs ===== */
     public partial class App : System.Windows.Application
     {
         static System.Threading.Mutex _single;
@@ -87,7 +86,6 @@ namespace Esp32Offline
         }
     }
 
-    /* ===== ArduinoLocator.cs ===== */
     /// <summary>Arduino IDE 定位结果</summary>
     public class IdeLocation
     {
@@ -618,7 +616,6 @@ namespace Esp32Offline
         }
     }
 
-    /* ===== Converters.cs ===== */
     /// <summary>把 bool 取反，给 IsEnabled / Visibility 用</summary>
     public class NotConverter : IValueConverter
     {
@@ -643,7 +640,6 @@ namespace Esp32Offline
         public static readonly BoolToVisConverter BoolToVis = new BoolToVisConverter();
     }
 
-    /* ===== FastBuild.cs ===== */
     public class ProgressInfo
     {
         public double Percent;
