@@ -210,8 +210,8 @@ namespace Esp32Offline
                 if (File.Exists(e.PlatformLocal) && IsOurFile(e.PlatformLocal))
                 {
                     File.Delete(e.PlatformLocal);
-                    RestoreUserLocal(e.PlatformLocal);
                     Journal("enable(no-cache) removed stale hook");
+                    RestoreUserLocal(e.PlatformLocal);
                 }
             }
 
@@ -262,7 +262,6 @@ namespace Esp32Offline
             if (e.CoreOk)
             {
                 string local = e.PlatformLocal;
-                string backup = local + ".esp32fb-backup";
 
                 bool localExists = File.Exists(local);
                 bool ours = localExists && IsOurFile(local);
@@ -294,24 +293,7 @@ namespace Esp32Offline
                 }
 
                 // 还原工具出生前那一刻的旧文件（它装之前用户自己留下的，比如另一个优化工具）
-                if (!File.Exists(local) && File.Exists(backup))
-                {
-                    string bsha = Sha256(backup);
-                    // With no backup record, or no original hash, the backup is restored without
-                    // checking; otherwise it is restored only on a hash match.
-                    if (bk == null || string.IsNullOrEmpty(bk.OriginalSha256) || string.Equals(bsha, bk.OriginalSha256, StringComparison.OrdinalIgnoreCase))
-                    {
-                        File.Copy(backup, local, true);
-                        File.Delete(backup);
-                        L("已还原原有 platform.local.txt");
-                        Journal("disable: original restored sha=" + bsha);
-                    }
-                    else
-                    {
-                        L("备份文件校验不一致，未自动还原（备份保留：" + backup + "）");
-                        Journal("disable: backup sha mismatch, not restored");
-                    }
-                }
+                RestoreUserLocal(local);
             }
 
             try { if (File.Exists(MarkerPath)) File.Delete(MarkerPath); } catch { }
@@ -370,9 +352,9 @@ namespace Esp32Offline
                 if (e.CoreOk && File.Exists(e.PlatformLocal) && IsOurFile(e.PlatformLocal))
                 {
                     File.Delete(e.PlatformLocal);
-                    RestoreUserLocal(e.PlatformLocal);
                     L("程序退出：已撤除编译挂钩，Arduino 恢复原生编译");
                     Journal("disarm: hook removed on exit");
+                    RestoreUserLocal(e.PlatformLocal);
                 }
                 File.Delete(MarkerPath);
             }
@@ -395,7 +377,7 @@ namespace Esp32Offline
             if (File.Exists(e.PlatformLocal) && IsOurFile(e.PlatformLocal) && !File.Exists(CcacheExe))
             {
                 // 挂钩在但组件不在 → IDE 会编译失败。撤掉挂钩（缓存/标记保留，可恢复）
-                try { File.Delete(e.PlatformLocal); RestoreUserLocal(e.PlatformLocal); L("对象缓存组件缺失，已自动撤除挂钩（其余功能保留），Arduino 不会编译失败"); } catch { }
+                try { File.Delete(e.PlatformLocal); L("对象缓存组件缺失，已自动撤除挂钩（其余功能保留），Arduino 不会编译失败"); RestoreUserLocal(e.PlatformLocal); } catch { }
             }
         }
 
@@ -436,15 +418,28 @@ namespace Esp32Offline
             return b;
         }
 
-        /// <summary>挂钩撤掉后放回用户原有的 platform.local.txt（与 Disable 同一校验）</summary>
+        /// <summary>挂钩撤掉后放回用户原有的 platform.local.txt（Disable、Disarm、自愈与守护共用）</summary>
         void RestoreUserLocal(string local)
         {
             string backup = local + ".esp32fb-backup";
-            var bk = LoadBackup();
-            if (File.Exists(backup) && (bk == null || string.IsNullOrEmpty(bk.OriginalSha256) || string.Equals(Sha256(backup), bk.OriginalSha256, StringComparison.OrdinalIgnoreCase)))
+            if (!File.Exists(local) && File.Exists(backup))
             {
-                File.Copy(backup, local, true);
-                File.Delete(backup);
+                var bk = LoadBackup();
+                string bsha = Sha256(backup);
+                // With no backup record, or no original hash, the backup is restored without
+                // checking; otherwise it is restored only on a hash match.
+                if (bk == null || string.IsNullOrEmpty(bk.OriginalSha256) || string.Equals(bsha, bk.OriginalSha256, StringComparison.OrdinalIgnoreCase))
+                {
+                    File.Copy(backup, local, true);
+                    File.Delete(backup);
+                    L("已还原原有 platform.local.txt");
+                    Journal("disable: original restored sha=" + bsha);
+                }
+                else
+                {
+                    L("备份文件校验不一致，未自动还原（备份保留：" + backup + "）");
+                    Journal("disable: backup sha mismatch, not restored");
+                }
             }
         }
 
@@ -534,9 +529,9 @@ namespace Esp32Offline
                 if (!File.Exists(e.PlatformLocal) || !IsOurFile(e.PlatformLocal)) return;
                 if (File.Exists(CcacheExe)) return;                       // 一切正常
                 File.Delete(e.PlatformLocal);
-                RestoreUserLocal(e.PlatformLocal);
                 L("检测到加速组件缺失，已自动撤除编译挂钩 —— Arduino 恢复正常编译");
                 Journal("guard: ccache missing, hook removed");
+                RestoreUserLocal(e.PlatformLocal);
             }
             catch { }
         }
